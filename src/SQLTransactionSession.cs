@@ -43,6 +43,14 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
+        /// True until the transaction is committed or rolled back.
+        /// </summary>
+        public bool IsTransactionStart
+        {
+            get { return this._transaction.Connection != null; }
+        }
+
+        /// <summary>
         /// 提交一次事务
         /// </summary>
         public void CommitTrain()

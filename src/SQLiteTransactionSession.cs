@@ -18,7 +18,7 @@ namespace BRABENOR.DBUtility
         {
             // Each session gets its own identifier when it is built, so the Guid property always
             // returns the same text for one instance.
-            _guid = Guid.NewGuid().ToString();
+            _guid = System.Guid.NewGuid().ToString();
             _connection = connection;
             _transaction = transaction;
         }
@@ -35,6 +35,13 @@ namespace BRABENOR.DBUtility
 
         public System.Data.IDbCommand Command {
             get { return _command; }
+        }
+
+        /// <summary>
+        /// True until the transaction is committed or rolled back.
+        /// </summary>
+        public bool IsTransactionStart {
+            get { return _transaction.Connection != null; }
         }
 
         #endregion
