@@ -356,7 +356,7 @@ namespace BRABENOR.DBUtility
                         cmd.Parameters.Clear();
                         return val;
                     }
-                    catch (SqlException e)
+                    catch (SQLiteException e)
                     {
                         throw new KADbException(sql, cmdParms, e);
                     }
@@ -379,7 +379,7 @@ namespace BRABENOR.DBUtility
                         cmd.Parameters.Clear();
                         return val;
                     }
-                    catch (SqlException e)
+                    catch (SQLiteException e)
                     {
                         throw new KADbException(sql, cmdParms, e);
                     }
@@ -471,7 +471,7 @@ namespace BRABENOR.DBUtility
                             return obj;
                         }
                     }
-                    catch (SqlException e)
+                    catch (SQLiteException e)
                     {
                         throw new KADbException(sql, cmdParms, e);
                     }
@@ -539,7 +539,7 @@ namespace BRABENOR.DBUtility
                     cmd.Parameters.Clear();
                     return myReader;
                 }
-                catch (SqlException e)
+                catch (SQLiteException e)
                 {
                     throw new KADbException(sql, cmdParms, e);
                 }
@@ -560,7 +560,7 @@ namespace BRABENOR.DBUtility
                     cmd.Parameters.Clear();
                     return myReader;
                 }
-                catch (SqlException e)
+                catch (SQLiteException e)
                 {
                     throw new KADbException(sql, cmdParms, e);
                 }
@@ -622,7 +622,7 @@ namespace BRABENOR.DBUtility
                         cmd.Parameters.Clear();
                         return ds;
                     }
-                    catch (SqlException e)
+                    catch (SQLiteException e)
                     {
                         throw new KADbException(sql, cmdParms, e);
                     }
@@ -646,14 +646,14 @@ namespace BRABENOR.DBUtility
                             da.Fill(ds, "ds");
                             cmd.Parameters.Clear();
                         }
-                        catch (SqlException e)
+                        catch (SQLiteException e)
                         {
                             throw new KADbException(sql, cmdParms, e);
                         }
                         return ds;
                     }
                 }
-                catch (SqlException e)
+                catch (SQLiteException e)
                 {
                     throw new KADbException(sql, cmdParms, e);
                 }
@@ -686,7 +686,7 @@ namespace BRABENOR.DBUtility
                         da.Fill(ds, "ds");
                         cmd.Parameters.Clear();
                     }
-                    catch (SqlException e)
+                    catch (SQLiteException e)
                     {
                         throw new KADbException(sql, parms, e);
                     }
@@ -705,13 +705,13 @@ namespace BRABENOR.DBUtility
                             da.Fill(ds, "ds");
                             cmd.Parameters.Clear();
                         }
-                        catch (SqlException e)
+                        catch (SQLiteException e)
                         {
                             throw new KADbException(sql, parms, e);
                         }
                     }
                 }
-                catch (SqlException e)
+                catch (SQLiteException e)
                 {
                     throw new KADbException(sql, parms, e);
                 }
@@ -876,7 +876,7 @@ namespace BRABENOR.DBUtility
                         dt.Columns.Add(d);
                     }
                 }
-                catch (SqlException e)
+                catch (SQLiteException e)
                 {
                     throw new Exception(e.Message);
                 }

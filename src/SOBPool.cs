@@ -52,6 +52,7 @@ namespace BRABENOR.DBUtility
             int i = IndexOf(sob);
             if (i >= 0)
             {
+                items[i] = sob;
             }
         }
         public int Count
@@ -81,6 +82,7 @@ namespace BRABENOR.DBUtility
                 {
                     SOB sob = items[i];
                     items.RemoveAt(i);
+                    i--;
                 }
             }
         }
