@@ -100,9 +100,8 @@ namespace BRABENOR.DBUtility
             catch (Exception ex)
             {
 
-                // If the SqlConnection constructor throws on a malformed string, Conn may still be
-                // null or hold an older connection here.
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
                 throw ex;
             }
         }
