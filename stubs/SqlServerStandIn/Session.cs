@@ -134,7 +134,8 @@ namespace SqlServerStandIn
                     if (parameters[i].Output)
                     {
                         object value = variables[parameters[i].Name];
-                        w.ReturnValue(i, parameters[i].Name, ReturnType(parameters[i], value), Convert(ReturnType(parameters[i], value), value));
+                        ColumnType type = ReturnType(parameters[i], value);
+                        w.ReturnValue(i, parameters[i].Name, type, Convert(type, value));
                     }
                 }
                 w.Done(0xFE, 0, 0, 0);
