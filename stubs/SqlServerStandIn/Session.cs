@@ -606,6 +606,7 @@ namespace SqlServerStandIn
                 statements.Add(sql.Trim());
                 return statements;
             }
+            sql = Regex.Replace(sql, @"\s(set\s+fmtonly\s+off\s*;?\s*)$", ";$1", Options);
             StringBuilder current = new StringBuilder();
             char quote = '\0';
             foreach (char ch in sql + ";")

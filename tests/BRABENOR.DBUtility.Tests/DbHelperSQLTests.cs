@@ -84,6 +84,9 @@ namespace BRABENOR.DBUtility.Tests
             Assert.Equal("name", schema.Columns[1].ColumnName);
             Assert.Equal(typeof(string), schema.Columns[1].DataType);
             Assert.Equal(0, schema.Rows.Count);
+            schema = _db.QuerySchemaOnly("select id, name from item");
+            Assert.Equal(new[] { "id", "name" }, new[] { schema.Columns[0].ColumnName, schema.Columns[1].ColumnName });
+            Assert.Equal(0, schema.Rows.Count);
 
             KADbException e = Assert.Throws<KADbException>(() => _db.ExecuteSql("insert into nothing values (@v)", new SqlParameter("@v", 7)));
             Assert.IsType<SqlException>(e.InnerException);
