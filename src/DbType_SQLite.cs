@@ -71,8 +71,9 @@ namespace BRABENOR.DBUtility
                 case TypeCode.Boolean://boolean => bit
                     return System.Data.DbType.Boolean;
                 case TypeCode.Byte://byte => binary
-                case TypeCode.SByte://sbyte 
                     return System.Data.DbType.Byte;
+                case TypeCode.SByte://sbyte 
+                    return System.Data.DbType.SByte;
                 case TypeCode.Char://char => nchar
                     return System.Data.DbType.StringFixedLength;
                 case TypeCode.DateTime://datetime
@@ -187,7 +188,7 @@ namespace BRABENOR.DBUtility
             switch (dbType)
             {
                 case DbType.Int64: return "Int64";
-                case DbType.Binary: return "Byte";
+                case DbType.Binary: return "Byte[]";
                 case DbType.Boolean: return "Boolean";
                 case DbType.AnsiStringFixedLength: return "String";
                 case DbType.DateTime: return "DateTime";

@@ -187,7 +187,7 @@ namespace BRABENOR.DBUtility
                 case SqlDbType.BigInt:
                     return "Int64";
                 case SqlDbType.Binary:
-                    return "Byte";
+                    return "Byte[]";
                 case SqlDbType.Bit:
                     return "Boolean";
                 case SqlDbType.Char:
@@ -199,7 +199,7 @@ namespace BRABENOR.DBUtility
                 case SqlDbType.Float:
                     return "Double";
                 case SqlDbType.Image:
-                    return "Byte";
+                    return "Byte[]";
                 case SqlDbType.Int:
                     return "Int32";
                 case SqlDbType.Money:
@@ -223,13 +223,13 @@ namespace BRABENOR.DBUtility
                 case SqlDbType.Text:
                     return "String";
                 case SqlDbType.Timestamp:
-                    return "Byte";
+                    return "Byte[]";
                 case SqlDbType.TinyInt:
                     return "Byte";
                 case SqlDbType.UniqueIdentifier:
                     return "Guid";
                 case SqlDbType.VarBinary:
-                    return "Byte";
+                    return "Byte[]";
                 case SqlDbType.VarChar:
                     return "String";
                 default:

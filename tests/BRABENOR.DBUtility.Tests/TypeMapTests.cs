@@ -22,6 +22,7 @@ namespace BRABENOR.DBUtility.Tests
 
             Assert.Equal("Decimal", DbTypesHelper.strDbTypeToCs("MONEY"));
             Assert.Equal("UDF", DbTypesHelper.strDbTypeToCs("xml"));
+            Assert.Equal("Byte[]", DbTypesHelper.strDbTypeToCs("image"));
             Assert.Equal(typeof(Int64), DbTypesHelper.SqlType2CsharpType(SqlDbType.BigInt));
             Assert.Null(DbTypesHelper.SqlType2CsharpType(SqlDbType.Structured));
 
@@ -51,6 +52,7 @@ namespace BRABENOR.DBUtility.Tests
             }
             Assert.Equal("String", DbType_SQLite.strDbTypeToCs("uniqueidentifier"));
             Assert.Equal("Byte", DbType_SQLite.strDbTypeToCs("tinyint"));
+            Assert.Equal("Byte[]", DbType_SQLite.strDbTypeToCs("varbinary"));
             Assert.Equal("UDF", DbType_SQLite.DbTypeToCs(DbType.Date));
 
             Assert.Null(DbType_SQLite.SqlType2CsharpType(SqlDbType.Date));
