@@ -255,7 +255,7 @@ namespace BRABENOR.DBUtility
             // Example: a 10-byte stream positioned at 10 still yields 10 bytes.
             value.Position = 0;
             byte[] bytes = new byte[value.Length];
-            value.Read(bytes, 0, (int)value.Length);
+            value.ReadExactly(bytes, 0, bytes.Length);
 
             // The bytes bypass PrepareSqlValue, so an empty stream gives an empty byte array and
             // never DBNull.
@@ -473,6 +473,8 @@ namespace BRABENOR.DBUtility
         {
             get 
             { 
+                _parameterCollection = new SQLiteCommand().Parameters;
+                _parameterCollection.AddRange(_parameters.ToArray());
                 return _parameterCollection; 
             }
         }
@@ -491,6 +493,9 @@ namespace BRABENOR.DBUtility
             {
                 _parameterCollection = null;
             }
+            _convertEmptyValuesToDbNull = false;
+            _convertMinValuesToDbNull = false;
+            _convertMaxValuesToDbNull = false;
         }
 
 

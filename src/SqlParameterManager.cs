@@ -253,7 +253,7 @@ namespace BRABENOR.DBUtility
             // cannot seek throws NotSupportedException here.
             value.Position = 0;
             byte[] inputBytes = new byte[value.Length];
-            value.Read(inputBytes, 0, (int)value.Length);
+            value.ReadExactly(inputBytes, 0, inputBytes.Length);
             // The bytes are stored as is; the conversion flags do not apply to streams.
             param.Value = inputBytes;
             _parameters.Add(param);
@@ -293,8 +293,8 @@ namespace BRABENOR.DBUtility
         }
         private object PrepareSqlValue(object value, bool convertZeroToDBNull)
         {
-            // A null value matches none of the type tests below and comes back as null, not
-            // DBNull.
+            // A null value matches none of the type tests below and comes back as DBNull from
+            // the last else.
             if (value is string)
             {
                 if ((_convertEmptyValuesToDbNull) && ((string)value == string.Empty))
@@ -379,7 +379,7 @@ namespace BRABENOR.DBUtility
                     return value;
             }
             else
-                return value;
+                return value ?? DBNull.Value;
         }
         #endregion
         #region Public Properties
@@ -388,7 +388,7 @@ namespace BRABENOR.DBUtility
         /// </summary>
         public bool ConvertEmptyValuesToDbNull
         {
-            // Covers empty strings and Guid.Empty only; null is never converted.
+            // Covers empty strings and Guid.Empty only; null becomes DBNull whatever this says.
             get { return _convertEmptyValuesToDbNull; }
             set { _convertEmptyValuesToDbNull = value; }
         }
@@ -419,7 +419,17 @@ namespace BRABENOR.DBUtility
         /// </summary>
         public SqlParameterCollection Parameters
         {
-            get { return _parameterCollection; }
+            get
+            {
+                // Copies: a SqlParameter joins one collection only, and ToArray's must stay free to
+                // join a command.
+                _parameterCollection = new SqlCommand().Parameters;
+                foreach (SqlParameter param in _parameters)
+                {
+                    _parameterCollection.Add((SqlParameter)((ICloneable)param).Clone());
+                }
+                return _parameterCollection;
+            }
         }
 
         #endregion

@@ -185,8 +185,8 @@ namespace BRABENOR.DBUtility
             // reads left it at; this needs a stream that supports seeking.
             value.Position = 0;
             byte[] b = new byte[value.Length];
-            // A single Read call fills the buffer that was sized from Length.
-            value.Read(b, 0, (int)value.Length);
+            // Reads until the buffer that was sized from Length is full.
+            value.ReadExactly(b, 0, b.Length);
             p.Value = b;
             _parameters.Add(p);
             return p;
@@ -215,7 +215,7 @@ namespace BRABENOR.DBUtility
         object PrepareSqlValue(object value, bool convertZeroToDBNull)
         {
             // A null value matches none of the type tests below and falls through to the last
-            // else, so it is returned as null, not as DBNull.
+            // else, which returns DBNull for it.
             if (value is string)
             {
                 // Empty strings become DBNull only when ConvertEmptyValuesToDbNull is set; a
@@ -328,7 +328,7 @@ namespace BRABENOR.DBUtility
                     return value;
             }
             else
-                return value;
+                return value ?? DBNull.Value;
         }
 
 

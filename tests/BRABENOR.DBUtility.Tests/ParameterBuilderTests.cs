@@ -10,9 +10,29 @@ namespace BRABENOR.DBUtility.Tests
 {
     public class ParameterBuilderTests
     {
+        /// <summary>
+        /// Gives at most two bytes a Read, as network and file streams may.
+        /// </summary>
+        private class ShortReadStream : MemoryStream
+        {
+            public ShortReadStream(byte[] data) : base(data)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 2));
+            }
+
+            public override int Read(Span<byte> buffer)
+            {
+                return base.Read(buffer.Slice(0, Math.Min(buffer.Length, 2)));
+            }
+        }
+
         private static MemoryStream ReadStream()
         {
-            MemoryStream stream = new MemoryStream(new byte[] { 1, 2, 3 });
+            MemoryStream stream = new ShortReadStream(new byte[] { 1, 2, 3 });
             stream.Position = 3;
             return stream;
         }
@@ -22,7 +42,7 @@ namespace BRABENOR.DBUtility.Tests
         {
             SqlParameterManager manager = new SqlParameterManager();
             Assert.Equal("", manager.AddParameter("@s", SqlDbType.NVarChar, "").Value);
-            Assert.Null(manager.AddParameter("@n", SqlDbType.NVarChar, null).Value);
+            Assert.Equal(DBNull.Value, manager.AddParameter("@n", SqlDbType.NVarChar, null).Value);
 
             manager.ConvertEmptyValuesToDbNull = true;
             manager.ConvertMaxValuesToDbNull = true;
@@ -51,6 +71,7 @@ namespace BRABENOR.DBUtility.Tests
             Assert.Equal(ParameterDirection.Output, manager.AddOutputParameter("@o", SqlDbType.Int).Direction);
             Assert.Equal(ParameterDirection.ReturnValue, manager.AddReturnValueParameter().Direction);
 
+            Assert.Equal("@img", manager.Parameters[0].ParameterName);
             SqlParameter[] array = manager.ToArray();
             Assert.Equal(4, array.Length);
             manager.Clear();
@@ -91,6 +112,7 @@ namespace BRABENOR.DBUtility.Tests
             Assert.Equal(DbType.Binary, stream.DbType);
             Assert.Equal(DbType.AnsiString, manager.AddTextParameter("@t", "x").DbType);
 
+            Assert.Same(stream, manager.Parameters[0]);
             DbParameter[] array = manager.ToArray();
             manager.Clear();
             Assert.Empty(manager.ToArray());
@@ -105,6 +127,7 @@ namespace BRABENOR.DBUtility.Tests
         {
             SqlSession session = new SqlSession();
             Assert.Equal(Guid.Empty, session.AddParameter("@g", SqlDbType.UniqueIdentifier, Guid.Empty).Value);
+            Assert.Equal(DBNull.Value, session.AddParameter("@n", SqlDbType.NVarChar, null, false).Value);
 
             session.ConvertEmptyValuesToDbNull = true;
             session.ConvertMaxValuesToDbNull = true;
