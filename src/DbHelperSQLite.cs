@@ -15,7 +15,7 @@ namespace BRABENOR.DBUtility
     public class DbHelperSQLite : IDbHelperSQL
     {
         #region SqlConnection
-        private SQLiteConnection conn = null;
+        private SQLiteConnection conn = new SQLiteConnection(PubConstant.ConnectionString);
         private string _connectionString = PubConstant.ConnectionString;
         public string ConnectionString
         {
@@ -32,9 +32,7 @@ namespace BRABENOR.DBUtility
                         conn.Close();
                         conn.Dispose();
                     }
-                    // conn is created only here, so it stays null until ConnectionString is
-                    // assigned a value different from the current one. Assigning the same string
-                    // keeps the existing connection.
+                    // Assigning the same string keeps the existing connection.
                     conn = new SQLiteConnection(_connectionString);
                 }
             }
@@ -349,6 +347,10 @@ namespace BRABENOR.DBUtility
                 {
                     try
                     {
+                        if (timeout > 0)
+                        {
+                            cmd.CommandTimeout = timeout;
+                        }
                         // Without a session the statement runs on the shared connection with no
                         // transaction. The connection is left open afterwards.
                         PrepareCommand(cmd, conn, null, sql, cmdParms);
@@ -457,6 +459,10 @@ namespace BRABENOR.DBUtility
                 {
                     try
                     {
+                        if (timeout > 0)
+                        {
+                            cmd.CommandTimeout = timeout;
+                        }
                         PrepareCommand(cmd, conn, null, sql, cmdParms);
                         object obj = cmd.ExecuteScalar();
                         cmd.Parameters.Clear();
@@ -532,6 +538,10 @@ namespace BRABENOR.DBUtility
                 SQLiteCommand cmd = new SQLiteCommand();
                 try
                 {
+                    if (timeout > 0)
+                    {
+                        cmd.CommandTimeout = timeout;
+                    }
                     PrepareCommand(cmd, conn, null, sql, cmdParms);
                     // CloseConnection ties the shared connection to this reader. Closing the
                     // reader closes conn, and the next call reopens it through PrepareCommand.
@@ -610,6 +620,10 @@ namespace BRABENOR.DBUtility
             if (session == null)
             {
                 SQLiteCommand cmd = new SQLiteCommand();
+                if (timeout > 0)
+                {
+                    cmd.CommandTimeout = timeout;
+                }
                 PrepareCommand(cmd, conn, null, sql, cmdParms);
                 using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
                 {
@@ -794,6 +808,10 @@ namespace BRABENOR.DBUtility
                     trans.Rollback();
                     throw;
                 }
+                finally
+                {
+                    cmd.Dispose();
+                }
             }
         }
 
@@ -844,6 +862,10 @@ namespace BRABENOR.DBUtility
                     trans.Rollback();
                     throw;
                 }
+                finally
+                {
+                    cmd.Dispose();
+                }
             }
         }
         #endregion
@@ -875,6 +897,8 @@ namespace BRABENOR.DBUtility
                         d.DataType = dr.GetFieldType(n);
                         dt.Columns.Add(d);
                     }
+                    dr.Close();
+                    cmd.Dispose();
                 }
                 catch (SQLiteException e)
                 {

@@ -44,6 +44,7 @@ namespace BRABENOR.DBUtility.Tests
             DbHelperSQLite missing = new DbHelperSQLite();
             missing.ConnectionString = "Data Source=" + Path.Combine(_folder, "no-such-folder", "x.db");
             Assert.False(missing.TestConnection());
+            Assert.Throws<ArgumentException>(() => new DbHelperSQLite().GetSingle("select 1"));
         }
 
         [Fact]
