@@ -130,7 +130,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -163,7 +164,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -260,7 +262,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -325,7 +328,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
         /// <summary>
@@ -361,7 +365,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -387,7 +392,8 @@ namespace BRABENOR.DBUtility
                 throw ex;
             }finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -431,7 +437,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -497,7 +504,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -526,7 +534,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -554,7 +563,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -580,7 +590,8 @@ namespace BRABENOR.DBUtility
             }
             finally
             {
-                Conn.Close();
+                if (Conn != null)
+                    Conn.Close();
             }
         }
 
@@ -609,6 +620,7 @@ namespace BRABENOR.DBUtility
             }
             catch (SqlException e)
             {
+                conn.Close();
                 throw e;
             }
         }
