@@ -388,7 +388,7 @@ namespace BRABENOR.DBUtility
         /// </summary>
         public bool ConvertEmptyValuesToDbNull
         {
-            // Covers empty strings and Guid.Empty only; null becomes DBNull whatever this says.
+            // Covers empty strings and Guid.Empty only; null always becomes DBNull.
             get { return _convertEmptyValuesToDbNull; }
             set { _convertEmptyValuesToDbNull = value; }
         }
