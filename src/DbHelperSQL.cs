@@ -123,8 +123,8 @@ namespace BRABENOR.DBUtility
         public long GetMaxID(ITransactionSession session, string FieldName, string TableName)
         {
             // FieldName and TableName are pasted into the SQL text, not bound.
-            string srtsql = "select max(" + FieldName + ")+1 from " + TableName;
-            object res = GetSingle(session, srtsql);
+            string strSql = "select max(" + FieldName + ")+1 from " + TableName;
+            object res = GetSingle(session, strSql);
             if (res == null)
             {
                 return 1;
@@ -398,14 +398,14 @@ namespace BRABENOR.DBUtility
                 {
                     try
                     {
-                        int indentity = 0;
+                        int identity = 0;
                         foreach (CommandInfo myDE in SQLStringList)
                         {
                             foreach (IDbDataParameter q in myDE.Parameters)
                             {
                                 if (q.Direction == ParameterDirection.InputOutput)
                                 {
-                                    q.Value = indentity;
+                                    q.Value = identity;
                                 }
                             }
                             PrepareCommand(cmd, connection, trans, myDE.CommandText, myDE.Parameters);
@@ -414,7 +414,7 @@ namespace BRABENOR.DBUtility
                             {
                                 if (q.Direction == ParameterDirection.Output)
                                 {
-                                    indentity = Convert.ToInt32(q.Value);
+                                    identity = Convert.ToInt32(q.Value);
                                 }
                             }
                             cmd.Parameters.Clear();

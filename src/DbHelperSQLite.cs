@@ -159,8 +159,8 @@ namespace BRABENOR.DBUtility
             // column and table names. For an empty table max() is NULL, NULL+1 stays NULL, and
             // GetSingle turns that into null, so 1 is returned. If the max is 41, the result is
             // 42.
-            string srtsql = "select max(" + FieldName + ")+1 from " + TableName;
-            object res = GetSingle(session, srtsql);
+            string strSql = "select max(" + FieldName + ")+1 from " + TableName;
+            object res = GetSingle(session, strSql);
             if (res == null)
             {
                 return 1;
@@ -764,7 +764,7 @@ namespace BRABENOR.DBUtility
                 SQLiteCommand cmd = new SQLiteCommand();
                 try
                 {
-                    int indentity = 0;
+                    int identity = 0;
                     //循环
                     foreach (CommandInfo myDE in SQLStringList)
                     {
@@ -778,11 +778,11 @@ namespace BRABENOR.DBUtility
                                 // taken from the last Output parameter of an earlier command, or 0
                                 // for the first command. For example, if command one outputs 57,
                                 // command two's InputOutput parameter is sent as 57.
-                                q.Value = indentity;
+                                q.Value = identity;
                             }
                         }
                         PrepareCommand(cmd, conn, trans, cmdText, cmdParms);
-                        int val = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
 
                         foreach (IDbDataParameter q in cmdParms)
                         {
@@ -791,7 +791,7 @@ namespace BRABENOR.DBUtility
                                 // If several Output parameters exist, the last one in array order
                                 // wins. Convert.ToInt32 throws on values outside int range, which
                                 // rolls back the whole batch.
-                                indentity = Convert.ToInt32(q.Value);
+                                identity = Convert.ToInt32(q.Value);
                             }
                         }
                         // The single command object is reused for every entry. Without clearing,
@@ -829,7 +829,7 @@ namespace BRABENOR.DBUtility
                 SQLiteCommand cmd = new SQLiteCommand();
                 try
                 {
-                    int indentity = 0;
+                    int identity = 0;
                     //循环
                     foreach (DictionaryEntry myDE in SQLStringList)
                     {
@@ -839,17 +839,17 @@ namespace BRABENOR.DBUtility
                         {
                             if (q.Direction == ParameterDirection.InputOutput)
                             {
-                                q.Value = indentity;
+                                q.Value = identity;
                             }
                         }
                         PrepareCommand(cmd, conn, trans, cmdText, cmdParms);
-                        int val = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
 
                         foreach (IDbDataParameter q in cmdParms)
                         {
                             if (q.Direction == ParameterDirection.Output)
                             {
-                                indentity = Convert.ToInt32(q.Value);
+                                identity = Convert.ToInt32(q.Value);
                             }
                         }
                         cmd.Parameters.Clear();
@@ -879,14 +879,12 @@ namespace BRABENOR.DBUtility
             PrepareCommand(cmd, conn, null, SQLString, cmdParms);
             using (SQLiteDataAdapter da = new SQLiteDataAdapter(cmd))
             {
-                DataSet ds = new DataSet();
                 try
                 {
                     dt = new DataTable();
-                    IDataReader dr = null;
                     // SchemaOnly reads only column metadata. The returned table has columns but
                     // never any rows.
-                    dr = cmd.ExecuteReader(CommandBehavior.SchemaOnly);
+                    IDataReader dr = cmd.ExecuteReader(CommandBehavior.SchemaOnly);
                     // 构造DataTable的表结构
                     for (int n = 0; n < dr.FieldCount; ++n)
                     {
@@ -951,15 +949,13 @@ namespace BRABENOR.DBUtility
         public IDataReader RunProcedure(string storedProcName, IDbDataParameter[] parameters)
         {
             OpenConn();
-            SQLiteDataReader returnReader;
             SQLiteCommand command = BuildQueryCommand(conn, storedProcName, parameters);
             command.CommandType = CommandType.StoredProcedure;
             // A CommandTimeout of 0 means no time limit in ADO.NET.
             command.CommandTimeout = 0;
             // The reader owns the shared connection. Closing it closes conn, as the summary above
             // warns.
-            returnReader = command.ExecuteReader(CommandBehavior.CloseConnection);
-            return returnReader;
+            return command.ExecuteReader(CommandBehavior.CloseConnection);
         }
         /// <summary>
         /// 执行存储过程，返回影响的行数		
