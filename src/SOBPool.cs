@@ -57,7 +57,7 @@ namespace BRABENOR.DBUtility
         }
         public int Count
         {
-            get { return (items.Count); }
+            get { return items.Count; }
         }
         /// <summary>
         /// Matching is by SobName, so this removes the first entry with that name, which need not
@@ -80,7 +80,6 @@ namespace BRABENOR.DBUtility
             {
                 if (items[i].SobName == sobName)
                 {
-                    SOB sob = items[i];
                     items.RemoveAt(i);
                     i--;
                 }
@@ -126,8 +125,7 @@ namespace BRABENOR.DBUtility
             // whose SobName is null.
             for (int i = 0; i < items.Count; i++)
             {
-                SOB sob = (SOB)items[i];
-                if (sob.SobName == sobName)
+                if (items[i].SobName == sobName)
                 {
                     return i;
                 }
@@ -152,7 +150,6 @@ namespace BRABENOR.DBUtility
             // Walking backwards means each RemoveAt leaves the indices still to visit unchanged.
             for (int i = iCount - 1; i >= 0; i--)
             {
-                SOB sob = (SOB)items[i];
                 items.RemoveAt(i);
             }
             items.Clear();
@@ -166,13 +163,13 @@ namespace BRABENOR.DBUtility
                 int iIndex = IndexOf(sobName);
                 if (iIndex >= 0)
 
-                    return (SOB)this[iIndex];
+                    return this[iIndex];
                 return null;
             }
         }
         public SOB this[int index]
         {
-            get { return (SOB)items[index]; }
+            get { return items[index]; }
         }
         #endregion
 
