@@ -221,8 +221,7 @@ namespace BRABENOR.DBUtility
                 {
                     try
                     {
-                        string str = this.GetDbNameByMdfFile(dataBase_MDF_Address);
-                        dataBaseName = str;
+                        dataBaseName = this.GetDbNameByMdfFile(dataBase_MDF_Address);
                     }
                     catch (System.Exception)
                     {
@@ -281,8 +280,7 @@ namespace BRABENOR.DBUtility
             {
                 try
                 {
-                    string str = this.GetDbNameByMdfFile(dataBase_MDF_Address);
-                    dataBaseName = str;
+                    dataBaseName = this.GetDbNameByMdfFile(dataBase_MDF_Address);
                 }
                 catch (System.Exception)
                 {
@@ -462,24 +460,22 @@ namespace BRABENOR.DBUtility
                 int dbid = int.Parse(dsp.Tables[0].Rows[0]["dbid"].ToString());
                 strGetadd = "select * from sysaltfiles where dbid=" + dbid;
                 dsp = Query("Master", strGetadd);
-                string dbadd = "";
-                string logadd = "";
+                string mdfFile = "";
+                string ldfFile = "";
                 // If several files end in .mdf or .ldf, the last one listed wins. With none, the
                 // path stays empty and the MOVE target is empty.
                 foreach (DataRow dr in dsp.Tables[0].Rows)
                 {
-                    string dadr = dr["fileName"].ToString();
-                    if (dadr.EndsWith(".mdf", true, System.Globalization.CultureInfo.CurrentCulture))
+                    string fileName = dr["fileName"].ToString();
+                    if (fileName.EndsWith(".mdf", true, System.Globalization.CultureInfo.CurrentCulture))
                     {
-                        dbadd = dadr;
+                        mdfFile = fileName;
                     }
-                    if (dadr.EndsWith(".ldf", true, System.Globalization.CultureInfo.CurrentCulture))
+                    if (fileName.EndsWith(".ldf", true, System.Globalization.CultureInfo.CurrentCulture))
                     {
-                        logadd = dadr;
+                        ldfFile = fileName;
                     }
                 }
-
-                string BackupFile = bakFileName;
 
                 Conn = new SqlConnection(ConnectionString);
                 Conn.Open();
@@ -488,12 +484,12 @@ namespace BRABENOR.DBUtility
                 Comm.CommandText = "use master;" +
                     "restore filelistonly from disk = @BackupFile;" +
                     "restore database @DataBaseName from disk = @BackupFile with move '" + QuoteText(dataBaseName) + 
-                    "_data' to '" + QuoteText(dbadd) +
-                    "',move '" + QuoteText(dataBaseName) + "_Log' to '" + QuoteText(logadd) + "',stats = 10, replace;";
+                    "_data' to '" + QuoteText(mdfFile) +
+                    "',move '" + QuoteText(dataBaseName) + "_Log' to '" + QuoteText(ldfFile) + "',stats = 10, replace;";
                 Comm.Parameters.Add(new SqlParameter("DataBaseName", SqlDbType.NVarChar));
                 Comm.Parameters["DataBaseName"].Value = dataBaseName;
                 Comm.Parameters.Add(new SqlParameter("BackupFile", SqlDbType.NVarChar));
-                Comm.Parameters["BackupFile"].Value = BackupFile;
+                Comm.Parameters["BackupFile"].Value = bakFileName;
 
                 Comm.CommandType = CommandType.Text;
                 Comm.ExecuteNonQuery();
@@ -615,8 +611,7 @@ namespace BRABENOR.DBUtility
                 cmd.CommandText = "use [" + QuoteName(dbName) +"]";
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = strSQL;
-                SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-                return reader;
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (SqlException e)
             {
@@ -647,8 +642,8 @@ namespace BRABENOR.DBUtility
                     Comm.CommandText = "use [" + QuoteName(dbName) +"]";
                     Comm.ExecuteNonQuery();
 
-                    SqlDataAdapter command = new SqlDataAdapter(SQLString, cnn);
-                    command.Fill(ds, "ds");
+                    SqlDataAdapter adapter = new SqlDataAdapter(SQLString, cnn);
+                    adapter.Fill(ds, "ds");
                 }
                 catch (SqlException ex)
                 {
@@ -696,9 +691,8 @@ namespace BRABENOR.DBUtility
                 // exception.
                 return Query("master",strSQL).Tables[0].Rows[0][0].ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strEx = ex.Message;
                 return "";
             }
         }
