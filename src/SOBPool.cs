@@ -114,7 +114,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// The index of the specifid sobName.
+        /// The index of the specified sobName.
         /// </summary>
         /// <param name="sobName">The sobName to find.</param>
         /// <returns>The index of the SOB within the SOBPool

@@ -29,7 +29,7 @@ namespace BRABENOR.DBUtility
         protected bool _autoCloseConnection = true;
 
         /// <summary>
-        /// Initialize a new instance of the SqlParameterManager class.
+        /// Initialize a new instance of the SQLiteParameterManager class.
         /// </summary>
         public SQLiteParameterManager()
         {
@@ -37,7 +37,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Removes all of the parameters and their associated values from the SqlParameterManager instance.
+        /// Removes all of the parameters and their associated values from the SQLiteParameterManager instance.
         /// </summary>
         public void Clear()
         {
@@ -46,7 +46,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -67,7 +67,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -91,7 +91,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -113,7 +113,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -134,7 +134,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -157,7 +157,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Adds an DbParameter to the collection held by SqlParameterManager.
+        /// Adds an DbParameter to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="parameter">SQLiteParameter being added to the collection.</param>
         public void AddParameter(DbParameter parameter)
@@ -168,8 +168,8 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an SqlParameter, with the properties set as ParameterDirection.Output and AddWithValue.DBNull,
-        /// and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an SQLiteParameter, with the properties set as ParameterDirection.Output and AddWithValue.DBNull,
+        /// and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -188,7 +188,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an SqlParameter, and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an SQLiteParameter, and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="type">Parameter type.</param>
@@ -226,7 +226,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="value">Value of the parameter to add to the command.</param>
@@ -237,7 +237,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="value">Value of the parameter to add to the command.</param>
@@ -267,7 +267,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Creates a new instance of an DbParameter and adds it to the collection held by SqlParameterManager.
+        /// Creates a new instance of an DbParameter and adds it to the collection held by SQLiteParameterManager.
         /// </summary>
         /// <param name="name">Parameter name.</param>
         /// <param name="value">Value of the parameter to add to the command.</param>
@@ -437,7 +437,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// Do we convert MinVaules to DbNull.
+        /// Do we convert MinValues to DbNull.
         /// </summary>
         public bool ConvertMinValuesToDbNull
         {
@@ -467,7 +467,7 @@ namespace BRABENOR.DBUtility
         }
 
         /// <summary>
-        /// The parameters held by this instance of a SqlParameterManager class.
+        /// The parameters held by this instance of a SQLiteParameterManager class.
         /// </summary>
         public DbParameterCollection Parameters
         {

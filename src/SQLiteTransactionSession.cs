@@ -22,7 +22,7 @@ namespace BRABENOR.DBUtility
             _connection = connection;
             _transaction = transaction;
         }
-        #region ITransactionSession Membders
+        #region ITransactionSession Members
         public System.Data.IDbConnection Connection
         {
             get { return _connection; }
@@ -46,7 +46,7 @@ namespace BRABENOR.DBUtility
 
         #endregion
 
-        #region IDisposable Membders
+        #region IDisposable Members
         /// <summary>
         /// Commits through the Transaction property, which returns the transaction passed to the
         /// constructor.
