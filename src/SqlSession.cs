@@ -320,7 +320,7 @@ namespace BRABENOR.DBUtility
                 if (
                     ConvertMinValuesToDbNull && (Decimal)value == Decimal.MinValue ||
                     ConvertMaxValuesToDbNull && (Decimal)value == Decimal.MaxValue ||
-                    convertZeroToDBNull && (Decimal)value == (decimal)0)
+                    convertZeroToDBNull && (Decimal)value == 0)
                 {
                         return DBNull.Value;
                 }
